@@ -17,6 +17,11 @@ namespace TFS_Timesheet.Tests
         private readonly string original = Directory.GetCurrentDirectory();
         private readonly string directory = Directory.CreateTempSubdirectory().FullName;
 
+        private string ReportPath
+        {
+            get { return Path.Combine(directory, "timesheet_report.html"); }
+        }
+
         public void Dispose()
         {
             Directory.SetCurrentDirectory(original);
@@ -36,7 +41,7 @@ namespace TFS_Timesheet.Tests
 
         private List<string[]> ReportRows()
         {
-            var html = File.ReadAllText(Path.Combine(directory, "timesheet_report.html"));
+            var html = File.ReadAllText(ReportPath);
             return Regex.Matches(html, "<tr>(.*?)</tr>")
                 .Select(row => Regex.Matches(row.Groups[1].Value, "<t[hd][^>]*>(.*?)</t[hd]>").Select(cell => cell.Groups[1].Value).ToArray())
                 .ToList();
@@ -58,7 +63,7 @@ namespace TFS_Timesheet.Tests
             Assert.Equal(new[] { "2", "Fix &lt;header&gt; &amp; footer", "3", "&nbsp;", "1", "2" }, rows[3]);
             // Item 3 has no title and item 4 was last changed after the range.
             Assert.Equal(4, rows.Count);
-            Assert.Contains("border-collapse:collapse;", File.ReadAllText(Path.Combine(directory, "timesheet_report.html")));
+            Assert.Contains("border-collapse:collapse;", File.ReadAllText(ReportPath));
         }
 
         [Fact]
@@ -78,7 +83,7 @@ namespace TFS_Timesheet.Tests
             var output = Run("/from:2012-03-01", "/to:2012-03-31");
 
             Assert.Contains("TFS_Timesheet.exe /collection:<TFSURL> /from:<StartDate> /to:<EndDate>", output);
-            Assert.False(File.Exists(Path.Combine(directory, "timesheet_report.html")));
+            Assert.False(File.Exists(ReportPath));
         }
     }
 }
