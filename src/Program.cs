@@ -54,7 +54,7 @@ namespace TFS_Timesheet
                   FROM WorkItems 
                   WHERE [System.ChangedDate] >= '{0}' AND [System.ChangedDate] < '{1}'
                   ORDER BY [System.ChangedDate]",
-                  data.From.ToLongDateString(), ((data.To.AddDays(1))).ToLongDateString()));
+                  data.From.ToLongDateString(), data.To.AddDays(1).ToLongDateString()));
 
                 foreach (WorkItem item in queryResult)
                 {
